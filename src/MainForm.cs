@@ -3,6 +3,7 @@ using System.Management;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using NAudio.Utils;
 using NAudio.Wave;
 using PiperSharp;
 using PiperSharp.Models;
@@ -202,6 +203,43 @@ public sealed partial class MainForm : Form
         });
     }
 
+    private void DetectHardwareAndPrepareUi()
+    {
+        var names = new List<string>();
+
+        try
+        {
+            using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_VideoController");
+            foreach (var device in searcher.Get())
+            {
+                if (device["Name"] is string name && !string.IsNullOrWhiteSpace(name))
+                    names.Add(name.Trim());
+            }
+        }
+        catch
+        {
+            // Where WMI is missing or the query fails, the defaults stay: GPU unknown, vendor none.
+        }
+
+        if (names.Count > 0)
+        {
+            detectedGpuText = string.Join(", ", names);
+            var all = detectedGpuText.ToLowerInvariant();
+            detectedGpuVendor = all.Contains("nvidia") ? "nvidia"
+                : all.Contains("amd") || all.Contains("radeon") ? "amd"
+                : all.Contains("intel") ? "intel"
+                : "none";
+            gpuHardwareDetected = detectedGpuVendor != "none";
+        }
+
+        gpuLabel.Text = $"GPU: {detectedGpuText}";
+
+        if (!gpuHardwareDetected)
+            runtimeBox.SelectedIndex = 1;
+
+        SetStatus("Choose the Whisper compute mode, then click LOAD ENGINE.");
+    }
+
     private async Task LoadEngineFromSelectionAsync()
     {
         // The engine loads once per run; the button stays disabled afterwards.
@@ -346,8 +384,8 @@ public sealed partial class MainForm : Form
             {
                 response.EnsureSuccessStatusCode();
 
-                await using var input = await response.Content.ReadAsStreamAsync();
-                await using var output = File.Create(tempPackage);
+                using var input = await response.Content.ReadAsStreamAsync();
+                using var output = File.Create(tempPackage);
                 await input.CopyToAsync(output);
             }
 
@@ -372,8 +410,8 @@ public sealed partial class MainForm : Form
                 {
                     var outputPath = Path.Combine(destination, entry.Name);
 
-                    await using var input = entry.Open();
-                    await using var output = File.Create(outputPath);
+                    using var input = entry.Open();
+                    using var output = File.Create(outputPath);
                     await input.CopyToAsync(output);
 
                     copied++;
@@ -423,12 +461,14 @@ public sealed partial class MainForm : Form
             {
                 SetStatus("Downloading Whisper large-v3-turbo model (first run only — large download)…");
                 using var modelStream = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(GgmlType.LargeV3Turbo);
-                await using var file = File.Create(ModelFile);
+                using var file = File.Create(ModelFile);
                 await modelStream.CopyToAsync(file);
             }
 
             SetStatus("Loading Whisper model…");
             whisperFactory = WhisperFactory.FromPath(ModelFile);
+            // FromPath does not report a model that fails to load; building a processor does.
+            whisperFactory.CreateBuilder().Build().Dispose();
 
             await InitializePiperAsync();
 
@@ -437,6 +477,9 @@ public sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
+            // A factory made before the failure would otherwise count as a loaded engine.
+            whisperFactory?.Dispose();
+            whisperFactory = null;
             SetStatus("Initialization failed.");
             MessageBox.Show(ex.ToString(), "Initialization error");
         }
@@ -462,14 +505,14 @@ public sealed partial class MainForm : Form
         VoiceModel englishModel;
         // A voice folder that already exists is loaded instead of downloaded again, so later runs
         // work offline.
-        if (Directory.Exists(Path.Join(PiperDownloader.DefaultModelLocation, "en_US-lessac-medium")))
+        if (Directory.Exists(Path.Combine(PiperDownloader.DefaultModelLocation, "en_US-lessac-medium")))
             englishModel = await VoiceModel.LoadModelByKey("en_US-lessac-medium");
         else
             englishModel = await PiperDownloader.DownloadModelByKey("en_US-lessac-medium");
 
         SetStatus("Preparing Vietnamese offline voice…");
         VoiceModel vietnameseModel;
-        if (Directory.Exists(Path.Join(PiperDownloader.DefaultModelLocation, "vi_VN-vais1000-medium")))
+        if (Directory.Exists(Path.Combine(PiperDownloader.DefaultModelLocation, "vi_VN-vais1000-medium")))
             vietnameseModel = await VoiceModel.LoadModelByKey("vi_VN-vais1000-medium");
         else
             vietnameseModel = await PiperDownloader.DownloadModelByKey("vi_VN-vais1000-medium");
@@ -518,9 +561,10 @@ public sealed partial class MainForm : Form
 
         lock (audioLock)
         {
+            // The writer goes first: disposing it writes the WAV header into the stream.
+            writer?.Dispose();
             audioStream?.Dispose();
             audioStream = new MemoryStream();
-            writer?.Dispose();
             // IgnoreDisposeStream lets the writer be disposed, which finalises the WAV header
             // lengths, while the MemoryStream stays readable for ToArray.
             writer = new WaveFileWriter(new IgnoreDisposeStream(audioStream), new WaveFormat(SampleRate, 16, 1));
@@ -772,7 +816,7 @@ public sealed partial class MainForm : Form
     {
         var q = System.Net.WebUtility.UrlEncode(text);
         var pair = System.Net.WebUtility.UrlEncode($"{source}|{target}");
-        var url = $"https://api.mymemory.translated.net/get?q={q}&langpair={pair}&mt=1";
+        var url = $"{Environment.GetEnvironmentVariable("MYMEMORY_URL") ?? "https://api.mymemory.translated.net"}/get?q={q}&langpair={pair}&mt=1";
 
         using var response = await http.GetAsync(url);
         response.EnsureSuccessStatusCode();
@@ -805,7 +849,7 @@ public sealed partial class MainForm : Form
             text,
             AudioOutputType.Wav);
 
-        await using var memory = new MemoryStream(wavBytes);
+        using var memory = new MemoryStream(wavBytes);
         using var reader = new WaveFileReader(memory);
         using var output = new WaveOutEvent();
 
