@@ -137,6 +137,8 @@ public sealed class MainFormTests : IDisposable
         Assert.NotEmpty(heard);
         var pair = Ui(() => Get<Label>("languageLabel").Text).Contains("Vietnamese") ? "vi|en" : "en|vi";
         Assert.Equal(Translate(heard, pair), Ui(() => Get<TextBox>("translationBox").Text));
+        // The second sentence, which a shorter silence setting would process on its own, was part of this one.
+        Thread.Sleep(4000);
         Assert.Equal(2, Clips());
         lock (statuses) Assert.Contains("🎤 Hearing speech…", statuses);
     }
@@ -162,25 +164,25 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Converse_RulesAndErrors()
+    public void Converse_WithTheMicThresholdAboveTheInput_HearsNothing()
     {
-        // A Mic threshold above the input's loudness hears nothing.
         LoadEngine();
         Ui(() => Get<NumericUpDown>("thresholdBox").Value = 5000);
         Click("startButton");
+
         Thread.Sleep(7000);
         lock (statuses) Assert.DoesNotContain("🎤 Hearing speech…", statuses);
         Assert.Equal(0, Clips());
-        Click("stopButton");
-        Dispose();
+    }
 
-        // With the translation service down the error is shown and only the repeat is spoken.
+    [Fact]
+    public void Converse_WithTheTranslatorDown_ShowsTheErrorAndSpeaksOnlyTheRepeat()
+    {
         Environment.SetEnvironmentVariable("MYMEMORY_URL", "http://127.0.0.1:9");
-        File.Copy(Speech, Path.Combine(work, "mic2.wav"));
-        Environment.SetEnvironmentVariable("LIVETRANSLATOR_MIC_WAV", Path.Combine(work, "mic2.wav"));
         LoadEngine();
         Ui(() => Get<NumericUpDown>("silenceBox").Value = 2500);
         Click("startButton");
+
         WaitFor(() => Get<TextBox>("translationBox").Text.Length > 0 && Status == "🎤 Listening…", "a processed utterance");
         Assert.StartsWith("[Translation error] ", Ui(() => Get<TextBox>("translationBox").Text));
         Assert.Equal(1, Clips());
@@ -190,6 +192,8 @@ public sealed class MainFormTests : IDisposable
     {
         if (form is { IsDisposed: false }) Ui(() => form.Close());
         form = null;
+        Directory.SetCurrentDirectory(Root);
+        Directory.Delete(work, true);
     }
 
     private void LoadEngine(bool gpu = false)

@@ -99,14 +99,12 @@ namespace PiperSharp.Models
 
     public sealed class VoiceModel
     {
-        public string Key { get; private set; } = "";
-
         public string Voice { get; private set; } = "";
 
         public static Task<VoiceModel> LoadModelByKey(string key)
         {
             var lines = File.ReadAllLines(Path.Combine(PiperDownloader.DefaultModelLocation, key, "voice.txt"));
-            return Task.FromResult(new VoiceModel { Key = lines[0], Voice = lines[1] });
+            return Task.FromResult(new VoiceModel { Voice = lines[1] });
         }
     }
 
