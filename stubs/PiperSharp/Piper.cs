@@ -1,7 +1,6 @@
 // Stand-in for PiperSharp: espeak-ng stands for piper's executable and speaks with the voice of the model key's
 // language. Only the members that MainForm calls are here.
 using System.Diagnostics;
-using System.IO.Compression;
 using PiperSharp.Models;
 
 namespace PiperSharp
@@ -22,11 +21,8 @@ namespace PiperSharp
             Task.FromException<Stream>(new FileNotFoundException(
                 $"Piper {version} can't be downloaded from {repositoryUrl} here; install the Debian package espeak-ng, which stands in for it."));
 
-        public static async Task ExtractPiper(Task<Stream> download, string folder)
-        {
-            using var archive = new ZipArchive(await download);
-            archive.ExtractToDirectory(folder);
-        }
+        // The download always fails here, so awaiting it reports why.
+        public static async Task ExtractPiper(Task<Stream> download, string folder) => (await download).Dispose();
 
         // Installing a voice checks that espeak-ng speaks the key's language and records the voice to use.
         public static async Task<VoiceModel> DownloadModelByKey(string key)
