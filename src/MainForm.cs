@@ -461,8 +461,11 @@ public sealed partial class MainForm : Form
             {
                 SetStatus("Downloading Whisper large-v3-turbo model (first run only — large download)…");
                 using var modelStream = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(GgmlType.LargeV3Turbo);
-                using var file = File.Create(ModelFile);
-                await modelStream.CopyToAsync(file);
+                // The download is renamed to the model file only once complete, so an interrupted
+                // one is not taken for a model by later runs.
+                using (var file = File.Create(ModelFile + ".part"))
+                    await modelStream.CopyToAsync(file);
+                File.Move(ModelFile + ".part", ModelFile);
             }
 
             SetStatus("Loading Whisper model…");
@@ -672,7 +675,6 @@ public sealed partial class MainForm : Form
             if (recorded.Length < SampleRate / 2)
             {
                 processing = false;
-                if (running) BeginListening();
                 return;
             }
 
@@ -695,7 +697,6 @@ public sealed partial class MainForm : Form
             {
                 heardBox.Text = "(No speech recognized)";
                 processing = false;
-                if (running) BeginListening();
                 return;
             }
 
