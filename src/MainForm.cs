@@ -766,7 +766,7 @@ public sealed partial class MainForm : Form
             samples,
             ["en", "vi"]);
 
-        return (detected.Item1 ?? "en", detected.Item2);
+        return (detected.language ?? "en", detected.probability);
     }
 
     private async Task<string> TranscribeAsync(byte[] wavBytes, string language)
